@@ -1,0 +1,33 @@
+using System.Text.Json.Serialization;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+/// <summary>
+/// Identifies one screenshot to move by user, environment, time and sequence number.
+/// </summary>
+public class ScreenshotDocumentsResource
+{
+    public string? OpenIdConnectUserId { get; set; }
+
+    public string? EnvironmentId { get; set; }
+
+    public DateTimeOffset ScreenshotTime { get; set; }
+
+    public long Sequence { get; set; }
+
+    /// <summary>
+    /// The parameter shares the property's name, but the initializer's left side still binds to the
+    /// property.
+    /// </summary>
+    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId,
+        string environmentId, DateTimeOffset screenshotTime, long sequence)
+    {
+        return new ScreenshotDocumentsResource
+        {
+            OpenIdConnectUserId = OpenIdConnectUserId,
+            EnvironmentId = environmentId,
+            ScreenshotTime = screenshotTime,
+            Sequence = sequence
+        };
+    }
+}

@@ -1,0 +1,431 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+using Oblatix.ManicTime.Server.ClientCommunication.Messages;
+using Oblatix.ManicTime.Server.Diagnostics;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Services;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.TimelinesIo;
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.WindowFilters;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+
+using Oblatix.ManicTime.Server.Security.AttemptHandling;
+
+public partial class UserService(
+    IUserDatabase userDatabase,
+    ServerRoleDatabase serverRoleDatabase,
+    TeamDatabase teamDatabase,
+    LeaveService leaveService,
+    LeaveTypeDatabase leaveTypeDatabase,
+    IWindowsUserFinder windowsUserFinder,
+    ITimelineService timelineService,
+    PasswordHasher passwordHasher,
+    ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+    GlobalAppSettings globalAppSettings,
+    ILogger<UserService> logger,
+    TokenGenerator tokenGenerator,
+    IUserContextScopeFactory userContextScopeFactory,
+    IMultitenancySettings multitenancySettings,
+    NotificationService notificationService,
+
+    IServiceProvider serviceProvider,
+    TagCombinationListDatabase tagCombinationListDatabase,
+    AnnualLeaveDatabase annualLeaveDatabase,
+
+    AssignmentUpdaterFactory assignmentUpdaterFactory,
+
+    System.TimeProvider timeProvider) : IUserService
+{
+    private readonly IUserDatabase _userDatabase = userDatabase;
+    private readonly ServerRoleDatabase _serverRoleDatabase = serverRoleDatabase;
+    private readonly TeamDatabase _teamDatabase = teamDatabase;
+    private readonly LeaveService _leaveService = leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase = leaveTypeDatabase;
+    private readonly IWindowsUserFinder _windowsUserFinder = windowsUserFinder;
+    private readonly ITimelineService _timelineService = timelineService;
+    private readonly PasswordHasher _passwordHasher = passwordHasher;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+    private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+    private readonly ILogger<UserService> _logger = logger;
+    private readonly TokenGenerator _tokenGenerator = tokenGenerator;
+    private readonly IUserContextScopeFactory _userContextScopeFactory = userContextScopeFactory;
+    private readonly IMultitenancySettings _multitenancySettings = multitenancySettings;
+    private readonly NotificationService _notificationService = notificationService;
+    private readonly TagCombinationListDatabase _tagCombinationListDatabase = tagCombinationListDatabase;
+    private readonly AnnualLeaveDatabase _annualLeaveDatabase = annualLeaveDatabase;
+    private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory = assignmentUpdaterFactory;
+    private readonly System.TimeProvider _timeProvider = timeProvider;
+    private readonly LicenseStatusProvider _licenseReader = serviceProvider.GetRequiredService<LicenseStatusProvider>();
+    /// <summary>
+    /// Keyed by username, so concurrent get-or-create calls for the same username run one at a time
+    /// and cannot both miss the lookup and create two rows.
+    /// </summary>
+    private readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
+
+    public bool CanEditUsers => true;
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        // Related assignments are removed before the user row itself, so no assignment is left
+        // pointing at a missing user.
+        _userDatabase.ClearTempLoginUsers();
+        await _assignmentUpdaterFactory
+            .CreatePlaceholderUpdater()
+            .DeleteForUserAsync(userId, cancellationToken);
+        await _userDatabase.DeleteAsync(userId, cancellationToken);
+    }
+
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    {
+        // An empty list is passed, so which assignments count as belonging to deleted users is
+        // left to the updater.
+        await _assignmentUpdaterFactory
+            .CreatePlaceholderUpdater()
+            .DeleteForDeletedUsersAsync([], cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task UpdateUserDetailsFromActiveDirectoryAsync(
+        IEnumerable<ServerUser> users,
+        CancellationToken cancellationToken)
+    {
+        // In multitenant mode there is no single company directory to query, so the sync does
+        // nothing.
+        if (this._multitenancySettings.MultitenancyEnabled())
+        {
+            return;
+        }
+
+        // Any failure is logged and swallowed; users already saved before the failure stay
+        // updated.
+        try
+        {
+            DateTime startTimeSync = this._timeProvider.GetUtcNow().UtcDateTime;
+
+            int count = 0;
+
+            // Only enabled Windows users are refreshed; disabled accounts keep their stored
+            // details.
+            IEnumerable<ServerUser> windowsUsers = users.Where(user => user.IsWindowsUser() && user.DisabledAtUtc == null);
+
+            foreach (ServerUser windowsUser in windowsUsers)
+            {
+                // Cancellation stops the loop but still logs the count reached so far.
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
+
+                WindowsUserDetails? windowsUserDetails = this._windowsUserFinder.TryGetUser(windowsUser.Name);
+
+                if (windowsUserDetails is not null)
+                {
+                    windowsUser.SetDetailsFromActiveDirectory(windowsUserDetails);
+                    await _userDatabase.UpdateAsync(windowsUser, cancellationToken);
+                    ++count;
+                }
+            }
+
+            DateTime endTimeSync = this._timeProvider.GetUtcNow().UtcDateTime;
+            this._logger.LogDebug("Updated {Count} users from AD in {Duration}.", count, endTimeSync - startTimeSync);
+        }
+        catch (Exception exception)
+        {
+            this._logger.LogError(exception, "Error while trying to update AD users");
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+    {
+        if (this._multitenancySettings.MultitenancyEnabled())
+        {
+            return;
+        }
+
+        DateTime startTime = this._timeProvider.GetUtcNow().UtcDateTime;
+        try
+        {
+            List<ServerUser> users = await this._userDatabase.GetAllAsync(includeSystemUsers: true, orderBy: OrderBy.CaptionsAZ, cancellationToken);
+
+             // The user is removed and re-added, so after a rename it sits at the end of the list.
+             void RenameUser(ServerUser user, string? newDisplayName, string? newUsername, DateTime startTimeSync)
+             {
+                newDisplayName ??= user.Name;
+                newUsername ??= user.UsernameShouldNeverBeUsedInReports;
+                users.Remove(user);
+                user.Rename(newDisplayName: newDisplayName, newUsername: newUsername);
+                users.Add(user);
+                this._logger.LogDebug("User '{user}' was renamed to '{new_name}' as '{new_username}'", user, newDisplayName, newUsername); 
+            }
+             
+            // Displayed users (not disabled nor system users)
+            List<ServerUser> displayedUsers = users
+                .Where(x => !x.IgnoreOnWeb)
+                .ToList();
+
+            // Names are compared case-insensitively, so "Ann" and "ann" count as one name here.
+            List<string> displayedUsersNames = [.. displayedUsers
+                .Select(x => x.Name)
+                .Distinct(StringComparer.InvariantCultureIgnoreCase)];
+
+            // Example: 10 displayed users sharing 8 distinct names gives a difference of 2, and a
+            // renamed user in the else branch becomes "Ann_3".
+            if (displayedUsersNames.Count != displayedUsers.Count)
+            {
+                var duplicateDisplayedUsers = displayedUsers.Where(x => !displayedUsersNames.Contains(x.Name));
+
+                ILookup<string, ServerUser> groupedUsers = duplicateDisplayedUsers
+                    .ToLookup(x => x.Name);
+
+                foreach (var group in groupedUsers)
+                {
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        this._logger.LogDebug("Cancellation of displayed users renaming was requested");
+                        break;
+                    }
+
+                    foreach (ServerUser user in group.ToList())
+                    {
+                        if (cancellationToken.IsCancellationRequested)
+                        {
+                            this._logger.LogDebug("Cancellation of displayed users renaming was requested");
+                            break;
+                        }
+
+                        if (user.Name == user.Username)
+                        {
+                            // Unfortunately, with the current logic the 1st user gets name + DisplayedUsers.Count + 1 or this would kind of be pointless
+                            var mirrornameUsersWithDifferentUsername = displayedUsers
+                                .Count(x => x.Username != user.Username && x.Name.Equals(user.Username, StringComparison.OrdinalIgnoreCase)) + 1;
+                            // The suffix also counts displayed users whose name equals this user's
+                            // username but whose username differs, plus one. Example: difference 2
+                            // and one such user gives "Ann_4".
+                            RenameUser(user, $"{user.Name}_{(displayedUsers.Count - displayedUsersNames.Count) + mirrornameUsersWithDifferentUsername}", user.Username, startTime);
+                        }
+                        else
+                        {
+                            RenameUser(user, $"{user.Name}_{displayedUsers.Count - displayedUsersNames.Count + 1}", user.Username, startTime);
+                        }
+                    }
+                }
+            }
+
+            // Usernames (except disabled or system users)
+            List<ServerUser> usersWithSameUsernames = users
+                .Where(x => !x.IgnoreOnWeb)
+                .ToList();
+
+            List<string> usernamesList = [.. usersWithSameUsernames
+                .Select(x => x.Username)
+                .Distinct(StringComparer.InvariantCultureIgnoreCase)];
+
+            // Only users not ignored on the web are compared; usernames are matched
+            // case-insensitively.
+            if (usernamesList.Count != usersWithSameUsernames.Count)
+            {
+                var nonDuplicatedUsernamesList = usernamesList.ToList();
+                bool variableForRemovingM = false;
+                foreach (string? username in usernamesList)
+                {
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        this._logger.LogDebug("Cancellation of displayed usernames renaming was requested");
+                        break;
+                    }
+
+                    var usersWithTheSameUsername = usersWithSameUsernames
+                        .Where(x => string.Equals(x.Username, username, StringComparison.OrdinalIgnoreCase))
+                        .ToList();
+                    if (usersWithTheSameUsername.Count > 1)
+                    {
+                        variableForRemovingM = true;
+                        // In a group of two or more, the user whose Name equals Username keeps its
+                        // username and everyone else is renamed. First throws when no such user
+                        // exists, which ends up in the outer catch and is only logged.
+                        usersWithTheSameUsername.Remove(usersWithTheSameUsername.First(x => x.Name == x.Username));
+                    }
+
+                    foreach (ServerUser user in usersWithTheSameUsername)
+                    {
+                        // Example: 12 users in total with 10 distinct usernames gives "jdoe_3".
+                        // The total here counts every user, including system and ignored ones.
+                        string newUsername = newUsernameForUsersWithLatinAlphabetUsernames(user, $"{user.UsernameShouldNeverBeUsedInReports}_{users.Count - nonDuplicatedUsernamesList.Count + 1}");
+                        RenameUser(user, null, newUsername, startTime);
+                    }
+                }
+
+                // True only while no group with duplicates has been seen; once one has, the
+                // directory lookup for a Latin-alphabet username is skipped.
+                bool usernameChanged()
+                {
+                    return !variableForRemovingM;
+                }
+
+                string newUsernameForUsersWithLatinAlphabetUsernames(ServerUser windowsUser, string newUsername)
+                {
+                    // When the display name already equals the proposed username, the proposal is
+                    // returned without further checks.
+                    if (windowsUser.DisplayName != newUsername)
+                    {
+                        if (usernameChanged() && this._windowsUserFinder.TryGetLatinAlphabetUser(newUsername) is { } foundWindowsUserDetails)
+                        {
+                            // The directory's details replace the user's, but the proposed
+                            // username is still returned.
+                            windowsUser.SetDetailsFromActiveDirectory(foundWindowsUserDetails);
+                            this._logger.LogDebug("Username '{windows_username}' was found and changed to latin alphabet username '{latin_windows_user}'", windowsUser.Username, foundWindowsUserDetails.Username);
+                        }
+                        else
+                        {
+                            // Appends "_2" when the proposed username already exists among the
+                            // distinct usernames, to avoid an immediate clash.
+                            string? forAdding = nonDuplicatedUsernamesList.Contains(newUsername, StringComparer.OrdinalIgnoreCase) ? "_2" : null; ;
+                            this._logger.LogDebug("Username '{windows_username}' was changed to '{new_windows_user}{for_adding}'", windowsUser.UsernameShouldNeverBeUsedInReports, newUsername, forAdding);
+
+                            return $"{newUsername}{forAdding}";
+                        }
+                    }
+
+                    return newUsername;
+                }
+
+                // When duplicate usernames were found, the web-name pass below is skipped for this
+                // run and only happens on a later call.
+                return;
+            }
+
+            // Only enabled users not ignored on the web take part; groups come from UsernameOnWeb
+            // and only groups with more than one member are renamed.
+            ILookup<string, IEnumerable<ServerUser>> duplicateUsernamesGroups = users
+                .Where(u => u.Status == Status.Enabled && !u.IgnoreOnWeb)
+                .GroupBy(u => u.UsernameOnWeb)
+                .Where(group => group.Count() > 1)
+                .ToLookup(g => g.Key, g => g.AsEnumerable());
+
+            foreach (IGrouping<string, IEnumerable<ServerUser>> group in duplicateUsernamesGroups)
+            {
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    this._logger.LogDebug("Cancellation of usernames on web renaming was requested");
+                    break;
+                }
+
+                int groupNameItemIndex = 0;
+                foreach (ServerUser user in group.SelectMany(item => item))
+                {
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        this._logger.LogDebug("Canceling users on web renaming, currently at group index: {group}", groupNameItemIndex);
+                        break;
+                    }
+
+                    // The first user of a group gets its plain Username back and later ones get "
+                    // - 1", " - 2", and so on, appended to their current UsernameOnWeb.
+                    string usernameOnWeb = groupNameItemIndex > 0
+                        ? $"{user.UsernameOnWeb} - {groupNameItemIndex}"
+                        : user.Username;
+
+                    RenameUser(user, null, usernameOnWeb, startTime);
+                    groupNameItemIndex++;
+                }
+            }
+        }
+        catch (Exception exception)
+        {
+            // Failures are logged, not thrown; renames already made stay applied.
+            this._logger.LogError(exception, "Error while trying to rename duplicated usernames");
+        }
+    }
+
+    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+    {
+        // Each result goes into the slot matching its source's position, so the returned array
+        // keeps the input order even though the lookups run concurrently. userSources is
+        // enumerated twice, here and in the Select below.
+        ServerUser[] users = new ServerUser[userSources.Count()];
+        IEnumerable<Task> tasks = userSources.Select(async (userSource, i) =>
+        {
+            GetOrCreateUserResult result = await this.GetOrCreateUserAsync(userSource, cancellationToken);
+            // A null user from a NoFreeLicenses result is stored as is, so slots can be null.
+            users[i] = result.User;
+        });
+
+        await Task.WhenAll(tasks);
+        return users;
+    }
+
+    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        // Checked before the lock is taken: when the licensed user count is read-only, nothing is
+        // looked up or created, and the result carries a null user with NoFreeLicenses.
+        if (_licenseReader.NumberOfLicensedUsers.IsReadOnly)
+        {
+            return new GetOrCreateUserResult(null, GetOrCreateUserResultCode.NoFreeLicenses);
+        }
+
+        using IDisposable _ = await _getOrCreateUserLock.LockAsync(userSource.Username, cancellationToken);
+
+        // Captured before the lookup and put back after creation, so whatever the create path does
+        // to the current client settings and team ids does not leak into the rest of the caller's
+        // scope. The ids are restored only when a user was created; an existing user returns
+        // early.
+        var (clientSettingsId, teamId) = _userContextScopeFactory.GetCurrentIds();
+        ServerUser? user = await this.GetAsync(userSource, cancellationToken);
+
+        if (user != null)
+        {
+            return new GetOrCreateUserResult(user, GetOrCreateUserResultCode.Succeeded);
+        }
+
+        user = await this.CreateUserAsync(userSource, cancellationToken);
+        _userContextScopeFactory.ChangeIds(clientSettingsId, teamId);
+        return new GetOrCreateUserResult(user, GetOrCreateUserResultCode.Succeeded);
+    }
+
+    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        return await _userDatabase.GetAsync(getUserFilter: userSource.GetUserFilterUnsafe(), cancellationToken);
+    }
+
+    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    {
+        ServerUser user = ServerUser.Create(manicTimeUser);
+        user = await _userDatabase.CreateWithFallbackAsync(user, cancellationToken);
+        return user;
+    }
+
+    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        return await _userDatabase.SetUnlockedUntilAttemptCount0Async(user.Username, cancellationToken);
+    }
+
+    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        return await _userDatabase.LockAsync(user.Username, cancellationToken);
+    }
+
+    public async Task<ServerUser>SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
+    {
+        return await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
+    }
+}
