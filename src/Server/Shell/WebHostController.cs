@@ -15,12 +15,8 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Logging.LogEntries;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Screenshots;
-using Oblatix.ManicTime.Shared.ServiceDiscovery;
-using Oblatix.ManicTime.Shared.Software;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.SystemInformation;
-using Oblatix.ManicTime.Shared.UserFilterServices;
-using Oblatix.ManicTime.Shared.UserServices;
 using Microsoft.Extensions.DependencyInjection;
 using RuntimeInformation = System.Runtime.InteropServices.RuntimeInformation;
 
@@ -155,10 +151,11 @@ public class WebHostController
 			_serviceProvider = configurator.Configure();
 
 			_webHost = _serviceProvider.GetRequiredService<IWebHost>();
+			_startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
 
 			_webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
-			if (!start || !_webHost.Start())
+			if (!start || !Start(CancellationToken.None))
 			{
 				return null;
 			}
@@ -181,6 +178,15 @@ public class WebHostController
 				                         minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 			}
 		}
+	}
+
+	/// <summary>
+	/// Starts the startup services, then the initialized host; false when the host fails to start.
+	/// </summary>
+	public bool Start(CancellationToken cancellationToken)
+	{
+		_startupServiceController.StartAllServicesAsync(cancellationToken).Wait(cancellationToken);
+		return _webHost.Start();
 	}
 
 	public void Shutdown()

@@ -7,14 +7,9 @@ using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.MaintenanceTasks;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.ServiceDiscovery;
-using Oblatix.ManicTime.Shared.Software;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.SystemInformation;
-using Oblatix.ManicTime.Shared.UserFilterServices;
-using Oblatix.ManicTime.Shared.UserServices;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Server.Shell;

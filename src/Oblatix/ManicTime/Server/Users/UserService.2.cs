@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Oblatix.ManicTime.Server.Preferences;
-using Oblatix.ManicTime.Shared.Preferences;
 using Oblatix.ManicTime.Shared.Users;
 using Mjml.Net;
 
@@ -197,51 +196,6 @@ namespace Oblatix.ManicTime.Server.Users
         }
         
         /// <summary>
-        /// Writes the address as given. Confirmation state and mail_error are left unchanged.
-        /// </summary>
-        public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-        {
-            FormattableString statement =
-                $"""
-                UPDATE users
-                SET email = :email
-                WHERE id = :id
-                """;
-
-            await Database.ExecuteAsync(statement, new
-            {
-                id = userId,
-                email,
-            }, cancellationToken);
-        }
-        /// <summary>
-        /// Clears every reset whose expiry is now or earlier, across all users. Rows with a NULL
-        /// expiry never match and are left alone.
-        /// </summary>
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            FormattableString query =
-                $"""
-                UPDATE users
-                SET password_reset_secret = NULL,
-                    expires_password_reset = NULL
-                WHERE expires_password_reset <= NOW()
-                """;
-
-            await Database.ExecuteAsync(query, cancellationToken);
-        }
-        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-        {
-            FormattableString query =
-                $"""
-                 UPDATE users
-                 SET mail_error = :mail_error
-                 WHERE id = :id
-                 """;
-
-            await Database.ExecuteAsync(query, new { id = userId, mail_error = mailError, }, cancellationToken);
-        }
-        /// <summary>
         /// Every lookup failure, whether the context throws, is null, or no principal is found,
         /// returns silently. In those cases no setting is applied and UpdateUserDetailsAsync is not
         /// called.
@@ -431,24 +385,6 @@ namespace Oblatix.ManicTime.Server.Users
             }, cancellationToken);
         }
         
-        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-        {
-            const string keyPrefix = $"{TimelinesEndpoint.TimelinesPreferenceCategory}%";
-            
-            FormattableString commandText =
-                $"""
-                DELETE FROM settings settings
-                WHERE settings.key LIKE :key_prefix
-                AND settings.value_json = :user_id::text
-                """;
-
-            await Database.ExecuteAsync(commandText, new
-            {
-                key_prefix = keyPrefix,
-                user_id = userId,
-            }, cancellationToken);
-        }
-
         #region User source
         
         public IUserSource CreateUserSource(
@@ -499,25 +435,6 @@ namespace Oblatix.ManicTime.Server.Users
             return serverSettedUser;
         }
 
-        /// <summary>
-        /// A missing limit in the installation configuration means unlimited. The check uses a
-        /// strict comparison: with a limit of 10, 9 active users returns true and 10 returns false.
-        /// </summary>
-        public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-        {
-            FormattableString statement =
-                $$"""
-                SELECT configuration #>> '{limits,users_count}'
-                FROM installation;
-                """;
-
-            int? limit = await Database.GetScalarAsync<int?>(statement, cancellationToken);
-
-            int activeUsers = await GetActiveUserCountAsync(cancellationToken);
-
-            return limit == null || activeUsers < limit.Value;
-        }
-        
         /// <summary>
         /// Every active user starts with the current user's own operations. Enum operations found
         /// through a shared team, a team group, or a watched group are then added. Deleted users

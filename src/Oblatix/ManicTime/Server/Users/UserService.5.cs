@@ -1,7 +1,4 @@
-using Oblatix.ManicTime.Server.Audits; 
-using Oblatix.ManicTime.Server.ServerSettings.ExternalSources.Models; 
-using Oblatix.ManicTime.Server.ServerSettings.ExternalSources.Services; 
-using Oblatix.ManicTime.Shared.Exceptions; 
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling; 
 using Oblatix.ManicTime.Shared.Users; 
 
@@ -70,22 +67,6 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             return new GetOrCreateUserResult(user, true);
-        }
-
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task("UserService.GetUsersAsync");
-
-            var list = new List<ServerUser>();
-            // Sources are handled one at a time, each taking its own lock; a failure stops the
-            // loop and discards users gathered so far.
-            foreach (var userSource in userSources)
-            {
-                var user = (await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false)).User;
-                list.Add(user);
-            }
-
-            return list.ToArray();
         }
 
         public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetOrCreateAllowedOperationsPerUserIdAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken)

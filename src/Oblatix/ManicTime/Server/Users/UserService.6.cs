@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -11,21 +10,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
-            CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task("UserService.GetOrCreateUsersAsync");
-
-            var result = new List<ServerUser>();
-            foreach (var userSource in userSources)
-            {
-                var userResult = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-                result.Add(userResult.ServerUser);
-            }
-
-            return result.ToArray();
-        }
-
         public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
         {
             using var _ = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
@@ -33,13 +17,13 @@ namespace Oblatix.ManicTime.Server.Users
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
             foreach (var user in users.Where(x => x.Deleted))
             {
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
         }
 
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
         {
-            var license = _licenseReader.Read();
+            var license = _licenseReader.GetLicenseStatus();
 
             var users = await _userDatabase
                 .GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);

@@ -2,28 +2,11 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Audits;
-using Oblatix.ManicTime.Server.Background;
-using Oblatix.ManicTime.Server.TimeRangesGroups;
-using Oblatix.ManicTime.Server.Users.Mails.PasswordResets;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Background;
-using Oblatix.ManicTime.Shared.CalendarOperations;
-using Oblatix.ManicTime.Shared.Execution;
-using Oblatix.ManicTime.Shared.FluentValidation;
-using Oblatix.ManicTime.Shared.HelperMethods;
-using Oblatix.ManicTime.Shared.LogEvents;
-using Oblatix.ManicTime.Shared.Mails;
-using Oblatix.ManicTime.Shared.ManicTimeServer;
-using Oblatix.ManicTime.Shared.Passwords;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Support.Nuances;
 using Oblatix.ManicTime.Shared.TimeProviders;
-using Oblatix.ManicTime.Shared.Timeline;
-using Oblatix.ManicTime.Shared.Timeline.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.TimeRanges;
 
 namespace Oblatix.ManicTime.Server.Users
 {

@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Entities.Lookups;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -49,71 +48,5 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task("UserService.ResetPasswordAsync", null);
-            if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret)
-                || string.IsNullOrEmpty(manicTimeUser.Password)
-                || string.IsNullOrEmpty(manicTimeUser.Token)
-                || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-            {
-                throw new ArgumentException("ResetPassword arguments are missing.");
-            }
-
-            var serverUsers = await _userDatabase
-                .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
-                .ConfigureAwait(false);
-
-            var serverUser = serverUsers.SingleOrDefault();
-            if (serverUser is not { PasswordResetSecret: not null })
-            {
-                return null;
-            }
-
-            var storedResetSecret = TripleDesCrypto.DecryptString(serverUser.PasswordResetSecret) ?? string.Empty;
-            if (!CryptographicOperations.FixedTimeEquals(
-                    Encoding.UTF8.GetBytes(storedResetSecret),
-                    Encoding.UTF8.GetBytes(manicTimeUser.PasswordResetSecret)))
-            {
-                return null;
-            }
-
-            var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-
-            var tokenString = TripleDesCrypto.EncryptString(manicTimeUser.Token);
-            var cookieSecret = TripleDesCrypto.EncryptString(manicTimeUser.CookieSecret);
-
-            var newServerUser = serverUser.ResetPassword(newPasswordHash, tokenString, cookieSecret);
-            var result = await _userDatabase.SaveAsync(newServerUser, cancellationToken).ConfigureAwait(false);
-            return result;
-        }
-
-        public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task("UserService.ResetPasswordHardAsync", null);
-            if (string.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-            {
-                throw new ArgumentException("ResetPasswordHard arguments are missing.");
-            }
-
-            var serverUsers = await _userDatabase
-                .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
-                .ConfigureAwait(false);
-
-            var serverUser = serverUsers.SingleOrDefault();
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-
-            var tokenString = TripleDesCrypto.EncryptString(manicTimeUser.Token);
-            var cookieSecret = TripleDesCrypto.EncryptString(manicTimeUser.CookieSecret);
-
-            var newServerUser = serverUser.ResetPasswordHard(newPasswordHash, tokenString, cookieSecret);
-            var result = await _userDatabase.SaveAsync(newServerUser, cancellationToken).ConfigureAwait(false);
-            return result;
-        }
     }
 }

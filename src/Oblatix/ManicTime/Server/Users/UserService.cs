@@ -1,11 +1,11 @@
 namespace Oblatix.ManicTime.Server.Users;
 
-using Oblatix.ManicTime.Server.ClientCommunication.Messages;
-using Oblatix.ManicTime.Server.Diagnostics;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Preferences;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -13,13 +13,10 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Services;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.TimelinesIo;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.WindowFilters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -28,7 +25,6 @@ using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
 
-using Oblatix.ManicTime.Server.Security.AttemptHandling;
 
 public partial class UserService(
     IUserDatabase userDatabase,
@@ -53,7 +49,9 @@ public partial class UserService(
 
     AssignmentUpdaterFactory assignmentUpdaterFactory,
 
-    System.TimeProvider timeProvider) : IUserService
+    System.TimeProvider timeProvider,
+    ServerSettingsService serverSettings,
+    MailingService mailingService) : IUserService
 {
     private readonly IUserDatabase _userDatabase = userDatabase;
     private readonly ServerRoleDatabase _serverRoleDatabase = serverRoleDatabase;
@@ -75,6 +73,12 @@ public partial class UserService(
     private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory = assignmentUpdaterFactory;
     private readonly System.TimeProvider _timeProvider = timeProvider;
     private readonly LicenseStatusProvider _licenseReader = serviceProvider.GetRequiredService<LicenseStatusProvider>();
+    private readonly ServerSettingsService _serverSettings = serverSettings;
+    private readonly MailingService _mailingService = mailingService;
+    private ServerDatabase Database { get; } = serviceProvider.GetRequiredService<ServerDatabase>();
+    private const string TimelineIdUserPreferenceCategory = "TimelineId";
+    private const string HasOperationServerUserOperationTypeName = "server_user_operation";
+    private static string MailMessagesPath => Path.Combine(AppContext.BaseDirectory, "Mails");
     /// <summary>
     /// Keyed by username, so concurrent get-or-create calls for the same username run one at a time
     /// and cannot both miss the lookup and create two rows.
@@ -83,24 +87,27 @@ public partial class UserService(
 
     public bool CanEditUsers => true;
 
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        // Related assignments are removed before the user row itself, so no assignment is left
-        // pointing at a missing user.
-        _userDatabase.ClearTempLoginUsers();
-        await _assignmentUpdaterFactory
-            .CreatePlaceholderUpdater()
-            .DeleteForUserAsync(userId, cancellationToken);
-        await _userDatabase.DeleteAsync(userId, cancellationToken);
-    }
+    private async Task<ServerUser> GetByUsernameAsync(string username, CancellationToken cancellationToken) =>
+        (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", username.ToLowerInvariant()), cancellationToken)).SingleOrDefault();
 
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    private Task UpdateUserDetailsAsync(ServerUser user, CancellationToken cancellationToken) => _userDatabase.SaveAsync(user, cancellationToken);
+
+    private Task<ServerUser[]> GetUsers(int[] userIds, bool includeDeleted, CancellationToken cancellationToken) =>
+        _userDatabase.GetAsync(UserDatabaseQuery.All with { UserIds = userIds, IncludeMarkedAsDeleted = includeDeleted }, cancellationToken);
+
+    /// <summary>
+    /// The current user's own operations on every user: all of them when the user's roles allow viewing users.
+    /// </summary>
+    private async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(int currentUserId, CancellationToken cancellationToken) =>
+        (await _serverRoleDatabase.GetOperationsAsync(currentUserId, cancellationToken)).Contains(Operation.ViewUsers)
+            ? Enum.GetValues<ServerUserOperation>().ToHashSet()
+            : new HashSet<ServerUserOperation>();
+
+    private static void RandomizePasswordReset(ServerUser user)
     {
-        // An empty list is passed, so which assignments count as belonging to deleted users is
-        // left to the updater.
-        await _assignmentUpdaterFactory
-            .CreatePlaceholderUpdater()
-            .DeleteForDeletedUsersAsync([], cancellationToken);
+        user.PasswordResetSecret = Guid.NewGuid();
+        user.PasswordResetDate = DateTime.UtcNow;
+        user.ExpiresPasswordReset = user.PasswordResetDate.Value.AddDays(1);
     }
 
     [SupportedOSPlatform("windows")]
@@ -374,58 +381,4 @@ public partial class UserService(
         return users;
     }
 
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // Checked before the lock is taken: when the licensed user count is read-only, nothing is
-        // looked up or created, and the result carries a null user with NoFreeLicenses.
-        if (_licenseReader.NumberOfLicensedUsers.IsReadOnly)
-        {
-            return new GetOrCreateUserResult(null, GetOrCreateUserResultCode.NoFreeLicenses);
-        }
-
-        using IDisposable _ = await _getOrCreateUserLock.LockAsync(userSource.Username, cancellationToken);
-
-        // Captured before the lookup and put back after creation, so whatever the create path does
-        // to the current client settings and team ids does not leak into the rest of the caller's
-        // scope. The ids are restored only when a user was created; an existing user returns
-        // early.
-        var (clientSettingsId, teamId) = _userContextScopeFactory.GetCurrentIds();
-        ServerUser? user = await this.GetAsync(userSource, cancellationToken);
-
-        if (user != null)
-        {
-            return new GetOrCreateUserResult(user, GetOrCreateUserResultCode.Succeeded);
-        }
-
-        user = await this.CreateUserAsync(userSource, cancellationToken);
-        _userContextScopeFactory.ChangeIds(clientSettingsId, teamId);
-        return new GetOrCreateUserResult(user, GetOrCreateUserResultCode.Succeeded);
-    }
-
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        return await _userDatabase.GetAsync(getUserFilter: userSource.GetUserFilterUnsafe(), cancellationToken);
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        ServerUser user = ServerUser.Create(manicTimeUser);
-        user = await _userDatabase.CreateWithFallbackAsync(user, cancellationToken);
-        return user;
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        return await _userDatabase.SetUnlockedUntilAttemptCount0Async(user.Username, cancellationToken);
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        return await _userDatabase.LockAsync(user.Username, cancellationToken);
-    }
-
-    public async Task<ServerUser>SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-    {
-        return await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-    }
 }

@@ -34,6 +34,20 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     [SupportedOSPlatform("windows")]
+    public WindowsUserDetails? TryGetUser(string username)
+    {
+        var windowsUser = Find(username);
+        var details = windowsUser?.GetUserDetailsAsync(TimeSpan.FromSeconds(30), CancellationToken.None).GetAwaiter().GetResult();
+        return windowsUser == null ? null : new WindowsUserDetails(windowsUser.Username, details?.Name, details?.Email);
+    }
+
+    /// <summary>
+    /// Only a name written in ASCII letters is looked up.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public WindowsUserDetails? TryGetLatinAlphabetUser(string username) => username.All(char.IsAscii) ? TryGetUser(username) : null;
+
+    [SupportedOSPlatform("windows")]
     public WindowsUser? FindBySecurityId(string securityIdentifier)
     {
         // A malformed SID string throws from the SecurityIdentifier constructor. Only a

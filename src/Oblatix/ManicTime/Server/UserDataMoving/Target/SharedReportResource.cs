@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Oblatix.ManicTime.Server.SharedReports;
-using Oblatix.ManicTime.Shared.Timeline;
 
 namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
 

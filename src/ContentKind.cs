@@ -1,0 +1,6 @@
+internal enum ContentKind
+{
+    Default,
+    Text,
+    Binary,
+}

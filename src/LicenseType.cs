@@ -1,0 +1,7 @@
+internal enum LicenseType
+{
+    Free,
+    Licensed,
+    Offline,
+    Trial,
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+public class ClientSettingsDto
+{
+    public ClientSettingsLicensingDto Licensing { get; set; }
+}

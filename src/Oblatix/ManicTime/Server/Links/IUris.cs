@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Links;
+
+public interface IUris
+{
+    /// <summary>
+    /// Where bearer tokens are issued.
+    /// </summary>
+    string Token();
+}

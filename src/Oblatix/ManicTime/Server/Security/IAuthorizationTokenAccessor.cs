@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+public interface IAuthorizationTokenAccessor
+{
+    AuthorizationToken Token { get; }
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.DocumentDb;
+
+public record DocumentMetadata(string Id, DateTime UpdatedUtcTime);

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared;
+
+public static class HexOneNibbleClientSettingsGroups
+{
+    /// <summary>
+    /// The hex digits, each at the index of its nibble value.
+    /// </summary>
+    public const string BCCsdPBLu = "0123456789ABCDEF";
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+public interface IMultitenancySettings
+{
+    bool Enabled { get; }
+
+    bool MultitenancyEnabled() => Enabled;
+}

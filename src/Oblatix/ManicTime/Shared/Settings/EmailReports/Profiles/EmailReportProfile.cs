@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Settings.EmailReports.Profiles;
+
+public record EmailReportProfile(string Name, int UserId);

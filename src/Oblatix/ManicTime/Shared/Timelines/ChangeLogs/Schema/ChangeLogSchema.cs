@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
+
+public record ChangeLogSchema(ChangeLogSchemaType Type);
