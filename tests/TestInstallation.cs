@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -21,6 +22,11 @@ namespace Tests;
 public sealed class TestInstallation : IDisposable
 {
     private const string AdminConnectionString = "Host=localhost;Username=postgres;Password=postgres;Database=postgres";
+
+    /// <summary>
+    /// The keys made from the installation secret are process-wide, so installations side by side share one.
+    /// </summary>
+    private static readonly string InstallationSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(64));
     private readonly string _database = "test_" + Guid.NewGuid().ToString("N");
     private readonly Lazy<IServiceProvider> _services;
     private WebHostController _controller;
@@ -39,6 +45,7 @@ public sealed class TestInstallation : IDisposable
         settings["dataDir"] = Path.Combine(Dir, "data");
         settings["logsDir"] = Path.Combine(Dir, "logs");
         settings["database"]!["connectionString"] = new NpgsqlConnectionStringBuilder(AdminConnectionString) { Database = _database }.ToString();
+        settings["installationSecret"] = InstallationSecret;
         configure?.Invoke(settings);
         SettingsPath = Path.Combine(Dir, "settings.json");
         File.WriteAllText(SettingsPath, settings.ToString());
@@ -68,8 +75,14 @@ public sealed class TestInstallation : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(Dir, "logs"));
         _controller = new WebHostController(AppSettings, new FileLoggerWriter(Path.Combine(Dir, "logs", "ApplicationLog.txt")), () => TimeSpan.Zero);
-        var url = _controller.Initialize<Startup>(Arguments, [], start: true);
+        var url = _controller.Initialize<Startup>(Arguments, [typeof(TestInstallation).Assembly], start: true);
         return new HttpClient { BaseAddress = new Uri(url) };
+    }
+
+    public void StopServer()
+    {
+        _controller.Stop("Test finished");
+        _controller = null;
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
 
 namespace Server.Shell;
 
@@ -30,6 +31,8 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
 					manager.ApplicationParts.Add(new AssemblyPart(assembly));
 				}
 			});
+		services.AddSingleton(provider => new RequestTypeCache(
+			provider.GetRequiredService<ApplicationPartManager>().ApplicationParts.OfType<AssemblyPart>().Select(a => a.Assembly)));
 		services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
 		services.AddAuthorization();
 		services.ConfigureDataProtection(container);

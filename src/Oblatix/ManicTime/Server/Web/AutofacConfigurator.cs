@@ -26,7 +26,6 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Screenshots;
@@ -74,7 +73,6 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<StartupServiceController>().SingleInstance();
         builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
         builder.RegisterType<Uris>().As<IUris>();
-        builder.RegisterInstance(new RequestTypeCache([typeof(AutofacConfigurator).Assembly]));
         builder.RegisterType<ClientSettingsRepository>().SingleInstance();
         builder.RegisterType<DocumentVersionTokenProvider>().SingleInstance();
         builder.RegisterType<ServerDatabase>().SingleInstance();
