@@ -21,7 +21,6 @@ CREATE TABLE IF NOT EXISTS users (
     cookie_secret text,
     lock_secret text,
     password_reset_secret uuid,
-    password_reset_date timestamptz,
     expires_password_reset timestamptz,
     last_password_change timestamptz,
     password_signature_factor text,

@@ -10,6 +10,8 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Screenshots;
+using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Users;
 using Server.Shell;
 
@@ -50,7 +52,13 @@ public sealed class TestInstallation : IDisposable
         SettingsPath = Path.Combine(Dir, "settings.json");
         File.WriteAllText(SettingsPath, settings.ToString());
         AppSettings = new GlobalAppSettings(SettingsPath);
-        _services = new(() => AutofacConfiguratorFactory.Create(AppSettings, Arguments).Configure());
+        _services = new(() =>
+        {
+            // As the start sets them before the container is built.
+            StorageConfigurationStartupService.DefaultProviderName = "SQLite";
+            ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
+            return AutofacConfiguratorFactory.Create(AppSettings, Arguments).Configure();
+        });
     }
 
     public string Dir { get; }

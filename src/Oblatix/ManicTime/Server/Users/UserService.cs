@@ -106,8 +106,7 @@ public partial class UserService(
     private static void RandomizePasswordReset(ServerUser user)
     {
         user.PasswordResetSecret = Guid.NewGuid();
-        user.PasswordResetDate = DateTime.UtcNow;
-        user.ExpiresPasswordReset = user.PasswordResetDate.Value.AddDays(1);
+        user.ExpiresPasswordReset = DateTime.UtcNow.AddDays(1);
     }
 
     [SupportedOSPlatform("windows")]

@@ -33,8 +33,6 @@ public class ServerUser
 
     public Guid? PasswordResetSecret { get; set; }
 
-    public DateTime? PasswordResetDate { get; set; }
-
     public DateTime? ExpiresPasswordReset { get; set; }
 
     public DateTime? LastPasswordChange { get; set; }
@@ -62,6 +60,11 @@ public class ServerUser
     public int Version { get; set; }
 
     public int UserId => Id;
+
+    /// <summary>
+    /// When the pending password reset was asked for: it expires a day later.
+    /// </summary>
+    public DateTime? PasswordResetDate => ExpiresPasswordReset?.AddDays(-1);
 
     public string Name => string.IsNullOrEmpty(DisplayName) ? Username : DisplayName;
 
@@ -117,7 +120,6 @@ public class ServerUser
     public ServerUser RemoveResetPassword() => With(a =>
     {
         a.PasswordResetSecret = null;
-        a.PasswordResetDate = null;
         a.ExpiresPasswordReset = null;
     });
 
