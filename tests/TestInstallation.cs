@@ -54,7 +54,8 @@ public sealed class TestInstallation : IDisposable
         AppSettings = new GlobalAppSettings(SettingsPath);
         _services = new(() =>
         {
-            // As the start sets them before the container is built.
+            // As the start makes the data folder and sets these before the container is built.
+            Directory.CreateDirectory(Path.Combine(Dir, "data"));
             StorageConfigurationStartupService.DefaultProviderName = "SQLite";
             ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
             return AutofacConfiguratorFactory.Create(AppSettings, Arguments).Configure();
