@@ -46,12 +46,6 @@ public class ServerDatabase(NpgsqlDataSource dataSource)
         }
     }
 
-    public async Task ExecuteScriptAsync(string sql, CancellationToken cancellationToken)
-    {
-        await using var command = dataSource.CreateCommand(sql);
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-    }
-
     public static string ToSnakeCase(string name) => Regex.Replace(name, "(?<=[a-z0-9])([A-Z])", "_$1").ToLowerInvariant();
 
     private static T Read<T>(DbDataReader reader, PropertyInfo[] properties) where T : new()

@@ -590,9 +590,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 ServerUser[] users = await GetUsers(null, false, cancellationToken);
 
-                // Compares by reference, so another instance of the same user counts as a
-                // different account.
-                if (users.Any(serverUser => !serverUser.Deleted && serverUser != user && serverUser.Username == user.Username))
+                if (users.Any(serverUser => !serverUser.Deleted && serverUser.UserId != user.UserId && serverUser.Username == user.Username))
                 {
                     return true;
                 }

@@ -77,7 +77,7 @@ public partial class UserService(
     private readonly MailingService _mailingService = mailingService;
     private ServerDatabase Database { get; } = serviceProvider.GetRequiredService<ServerDatabase>();
     private const string TimelineIdUserPreferenceCategory = "TimelineId";
-    private const string HasOperationServerUserOperationTypeName = "server_user_operation";
+    internal const string HasOperationServerUserOperationTypeName = "server_user_operation";
     private static string MailMessagesPath => Path.Combine(AppContext.BaseDirectory, "Mails");
     /// <summary>
     /// Keyed by username, so concurrent get-or-create calls for the same username run one at a time
@@ -173,14 +173,16 @@ public partial class UserService(
         {
             List<ServerUser> users = await this._userDatabase.GetAllAsync(includeSystemUsers: true, orderBy: OrderBy.CaptionsAZ, cancellationToken);
 
-             // The user is removed and re-added, so after a rename it sits at the end of the list.
-             void RenameUser(ServerUser user, string? newDisplayName, string? newUsername, DateTime startTimeSync)
+             // The user is removed and re-added, so after a rename it sits at the end of the list; each
+             // rename is saved at once.
+             async Task RenameUser(ServerUser user, string? newDisplayName, string? newUsername, DateTime startTimeSync)
              {
                 newDisplayName ??= user.Name;
                 newUsername ??= user.UsernameShouldNeverBeUsedInReports;
                 users.Remove(user);
                 user.Rename(newDisplayName: newDisplayName, newUsername: newUsername);
                 users.Add(user);
+                await _userDatabase.UpdateAsync(user, cancellationToken);
                 this._logger.LogDebug("User '{user}' was renamed to '{new_name}' as '{new_username}'", user, newDisplayName, newUsername); 
             }
              
@@ -227,11 +229,11 @@ public partial class UserService(
                             // The suffix also counts displayed users whose name equals this user's
                             // username but whose username differs, plus one. Example: difference 2
                             // and one such user gives "Ann_4".
-                            RenameUser(user, $"{user.Name}_{(displayedUsers.Count - displayedUsersNames.Count) + mirrornameUsersWithDifferentUsername}", user.Username, startTime);
+                            await RenameUser(user, $"{user.Name}_{(displayedUsers.Count - displayedUsersNames.Count) + mirrornameUsersWithDifferentUsername}", user.Username, startTime);
                         }
                         else
                         {
-                            RenameUser(user, $"{user.Name}_{displayedUsers.Count - displayedUsersNames.Count + 1}", user.Username, startTime);
+                            await RenameUser(user, $"{user.Name}_{displayedUsers.Count - displayedUsersNames.Count + 1}", user.Username, startTime);
                         }
                     }
                 }
@@ -277,7 +279,7 @@ public partial class UserService(
                         // Example: 12 users in total with 10 distinct usernames gives "jdoe_3".
                         // The total here counts every user, including system and ignored ones.
                         string newUsername = newUsernameForUsersWithLatinAlphabetUsernames(user, $"{user.UsernameShouldNeverBeUsedInReports}_{users.Count - nonDuplicatedUsernamesList.Count + 1}");
-                        RenameUser(user, null, newUsername, startTime);
+                        await RenameUser(user, null, newUsername, startTime);
                     }
                 }
 
@@ -351,7 +353,7 @@ public partial class UserService(
                         ? $"{user.UsernameOnWeb} - {groupNameItemIndex}"
                         : user.Username;
 
-                    RenameUser(user, null, usernameOnWeb, startTime);
+                    await RenameUser(user, null, usernameOnWeb, startTime);
                     groupNameItemIndex++;
                 }
             }

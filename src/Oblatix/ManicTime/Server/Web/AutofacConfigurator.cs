@@ -3,6 +3,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using Npgsql.NameTranslation;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Database;
@@ -38,7 +39,7 @@ using Oblatix.ManicTime.Shared.Timelines.Locking;
 namespace Oblatix.ManicTime.Server.Web;
 
 /// <summary>
-/// Builds the program's one container; the server database schema is applied once it is built.
+/// Builds the program's one container, after applying the server database schema.
 /// </summary>
 public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArguments startupArguments)
 {
@@ -63,7 +64,15 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(startupArguments);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
         builder.RegisterInstance(TimeProvider.System);
-        builder.RegisterInstance(NpgsqlDataSource.Create(snapshot.Get<string>("database.connectionString")));
+        var connectionString = snapshot.Get<string>("database.connectionString");
+        using (var schemaDataSource = NpgsqlDataSource.Create(connectionString))
+        {
+            schemaDataSource.CreateCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql"))).ExecuteNonQuery();
+        }
+
+        var dataSourceBuilder = new NpgsqlDataSourceBuilder(connectionString);
+        dataSourceBuilder.MapEnum<ServerUserOperation>(UserService.HasOperationServerUserOperationTypeName, new NpgsqlNullNameTranslator());
+        builder.RegisterInstance(dataSourceBuilder.Build());
         builder.RegisterModule<ClientServicesModule>();
         builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
@@ -104,10 +113,6 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         IContainer container = null;
         builder.Register(_ => container).As<IContainer>().ExternallyOwned();
         container = builder.Build();
-
-        container.Resolve<ServerDatabase>()
-            .ExecuteScriptAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")), CancellationToken.None)
-            .GetAwaiter().GetResult();
 
         return new AutofacServiceProvider(container);
     }
