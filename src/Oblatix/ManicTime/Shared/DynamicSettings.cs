@@ -8,7 +8,7 @@ namespace Oblatix.ManicTime.Shared;
 /// </summary>
 public class DynamicSettings(string json)
 {
-    private readonly JObject _values = string.IsNullOrEmpty(json) ? new JObject() : JObject.Parse(json);
+    private readonly JObject _values = string.IsNullOrEmpty(json) ? new JObject() : JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
     public DynamicSettings Update(string name, object value)
     {

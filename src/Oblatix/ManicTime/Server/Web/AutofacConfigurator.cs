@@ -46,8 +46,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
     public IServiceProvider Configure()
     {
         var snapshot = appSettings.GetSnapshot();
-        AssertProvider(snapshot.Get<string>("timelines.storageProvider") ?? StorageConfigurationStartupService.DefaultProviderName, "SQLite");
-        AssertProvider(snapshot.Get<string>("screenshots.storageProvider") ?? ScreenshotStorageConfigurationService.DefaultProviderName, "LocalDisk");
+        AssertProvider(snapshot.Get<string>("timelinesStorageProvider") ?? StorageConfigurationStartupService.DefaultProviderName, "SQLite");
+        AssertProvider(snapshot.Get<string>("screenshotsStorageProvider") ?? ScreenshotStorageConfigurationService.DefaultProviderName, "LocalDisk");
 
         var services = new ServiceCollection();
         services.AddLogging(logging =>

@@ -23,7 +23,7 @@ public class GlobalAppSettings
 	public GlobalAppSettings(string path)
 	{
 		_path = Path.GetFullPath(path);
-		_root = JObject.Parse(File.ReadAllText(_path));
+		_root = Load();
 	}
 
 	public IGlobalAppSettingsSnapshot GetSnapshot() => GetSnapshotForGlobalScope(null, false);
@@ -35,7 +35,7 @@ public class GlobalAppSettings
 	{
 		if (refresh)
 		{
-			_root = JObject.Parse(File.ReadAllText(_path));
+			_root = Load();
 		}
 
 		return new GlobalAppSettingsView(this, scopes, Read(scopes));
@@ -97,6 +97,12 @@ public class GlobalAppSettings
 			subscriber(GetSnapshot());
 		}
 	}
+
+	/// <summary>
+	/// Dates stay the text they are in the file.
+	/// </summary>
+	private JObject Load() =>
+		JsonConvert.DeserializeObject<JObject>(File.ReadAllText(_path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
 	private JObject Read(SettingsScope[] scopes)
 	{

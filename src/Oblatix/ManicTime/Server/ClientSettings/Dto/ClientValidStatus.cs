@@ -3,6 +3,6 @@ namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
 public enum ClientValidStatus
 {
     Valid,
-    Invalid,
     Locked,
+    Invalid,
 }
