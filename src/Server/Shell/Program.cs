@@ -38,14 +38,7 @@ public static class Program
 			return 0;
 		}
 
-		var url = controller.Initialize<Startup>(startupArguments, [], start: true);
-		if (url == null)
-		{
-			controller.Stop("Start failed");
-			return 1;
-		}
-
-		ConsoleWriter.Info($"Listening on {url}. Press Ctrl+C to stop.", ConsoleLineEnding.NewLine, ConsoleLogging.IncludeInLogFile);
+		// Taken before the start, so a stop asked for during it is not lost.
 		using var stopRequested = new ManualResetEventSlim();
 		Console.CancelKeyPress += (_, e) =>
 		{
@@ -57,6 +50,15 @@ public static class Program
 			context.Cancel = true;
 			stopRequested.Set();
 		});
+
+		var url = controller.Initialize<Startup>(startupArguments, [], start: true);
+		if (url == null)
+		{
+			controller.Stop("Start failed");
+			return 1;
+		}
+
+		ConsoleWriter.Info($"Listening on {url}. Press Ctrl+C to stop.", ConsoleLineEnding.NewLine, ConsoleLogging.IncludeInLogFile);
 		stopRequested.Wait();
 
 		controller.Stop("Stop requested");

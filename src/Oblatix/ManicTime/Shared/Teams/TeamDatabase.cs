@@ -24,8 +24,8 @@ public class TeamDatabase(ServerDatabase database, ISubject<TeamSaved> teamSaved
     {
         var saved = (await database.GetListAsync<Team>(team.Id == 0
             ? (FormattableString)$"INSERT INTO teams (name) VALUES (:name) RETURNING *"
-            : $"UPDATE teams SET name = :name WHERE id = :id RETURNING *", team, cancellationToken).ConfigureAwait(false)).Single();
-        await database.ExecuteAsync($"DELETE FROM teams_users WHERE team_id = :id", saved, cancellationToken).ConfigureAwait(false);
+            : $"UPDATE teams SET name = :name WHERE id = :id RETURNING *", new { team.Id, team.Name }, cancellationToken).ConfigureAwait(false)).Single();
+        await database.ExecuteAsync($"DELETE FROM teams_users WHERE team_id = :id", new { saved.Id }, cancellationToken).ConfigureAwait(false);
         foreach (var member in team.Members)
         {
             await database.ExecuteAsync(
