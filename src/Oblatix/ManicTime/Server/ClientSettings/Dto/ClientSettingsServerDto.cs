@@ -4,7 +4,5 @@ public class ClientSettingsServerDto
 {
     public string? Url { get; set; }
 
-    public string? Username { get; set; }
-
     public string? Password { get; set; }
 }
