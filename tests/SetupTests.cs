@@ -55,14 +55,14 @@ public class SetupTests
     [Fact]
     public async Task SetupAnswersTheStoredDeployment()
     {
-        using var installation = new TestInstallation(settings => settings["deployment"] = JObject.Parse("""{"server":{"url":"https://tracker.example","username":"u"}}"""));
+        using var installation = new TestInstallation(settings => settings["deployment"] = JObject.Parse("""{"server":{"url":"https://tracker.example","password":"p"}}"""));
         using var client = installation.StartServer();
         await TestInstallation.SignInAsync(client, "admin@localhost", "admin");
 
         var deployment = JObject.Parse(await client.GetStringAsync("ui-api/setup"));
 
         Assert.Equal("https://tracker.example", deployment["server"]!["url"]);
-        Assert.Equal("u", deployment["server"]!["username"]);
+        Assert.Equal("p", deployment["server"]!["password"]);
     }
 
     [Theory]

@@ -3,6 +3,7 @@ using Autofac;
 using Microsoft.AspNetCore.Authentication.BearerToken;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
@@ -38,14 +39,8 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
 		services.ConfigureDataProtection(container);
 		services.AddHttpContextAccessor();
 		services.AddApplicationInsightsTelemetry();
-		services.Configure<AppInsightsSamplingSettings>(settings =>
-		{
-			var sampling = container.Resolve<GlobalAppSettings>().GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling");
-			settings.Percentage = sampling?.Percentage;
-			settings.ExcludedTypes = sampling?.ExcludedTypes;
-			settings.ExcludedCategories = sampling?.ExcludedCategories;
-			settings.ExcludedMinSeverityLevel = sampling?.ExcludedMinSeverityLevel;
-		});
+		services.AddSingleton(Options.Create(
+			container.Resolve<GlobalAppSettings>().GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new()));
 	}
 
 	public void Configure(IApplicationBuilder app)
