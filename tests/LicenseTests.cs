@@ -95,9 +95,9 @@ public class LicenseTests
     }
 
     [Fact]
-    public void HexDigitsAtEvenPositionsAreDecoded()
+    public void HexDigitPairsAreDecodedToBytes()
     {
-        Assert.Equal([10, 0, 11, 0, 15], HexDecoder.HexToBytes("a1B2f"));
+        Assert.Equal([0xA1, 0xB2], HexDecoder.HexToBytes("a1B2"));
         Assert.Null(HexDecoder.HexToBytes(null));
         Assert.Throws<ArgumentException>(() => HexDecoder.HexToBytes("G0"));
     }

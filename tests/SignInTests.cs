@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Xml.Linq;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel;
+using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.AppInsights;
 
 namespace Tests;
@@ -95,18 +98,60 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task SamplingSettingsTurnSamplingOn()
+    public async Task SamplingSettingsTurnSamplingOnAndKeepExcludedTypesWhole()
     {
         using var installation = new TestInstallation(settings => settings["appInsights"] = Newtonsoft.Json.Linq.JObject.Parse(
-            """{"sampling":{"percentage":50,"excludedCategories":["Api"]}}"""));
+            """{"sampling":{"percentage":1,"excludedTypes":["Event","Exception"],"excludedCategories":["Api"]}}"""));
         using var client = installation.StartServer();
+
+        var sampling = await client.GetFromJsonAsync<SampledEvents>("test/sampledEvents");
         installation.StopServer();
 
-        Assert.Contains("Sampling enabled: {\"Percentage\":50.0", await File.ReadAllTextAsync(Path.Combine(installation.Dir, "logs", "ApplicationLog.txt")));
+        Assert.Equal(50, sampling!.Kept);
+        Assert.DoesNotContain(nameof(AdaptiveSamplingTelemetryProcessor), sampling.Processors);
+        Assert.Contains("Sampling enabled: {\"Percentage\":1.0", await File.ReadAllTextAsync(Path.Combine(installation.Dir, "logs", "ApplicationLog.txt")));
     }
 
     private class Collector(List<ITelemetry> sent) : ITelemetryProcessor
     {
         public void Process(ITelemetry item) => sent.Add(item);
+    }
+
+    private record SampledEvents(int Kept, string[] Processors);
+}
+
+/// <summary>
+/// Sends 50 events through the running server's telemetry chain and tells how many reach its channel.
+/// </summary>
+public class SampledEventsController(TelemetryConfiguration configuration) : ControllerBase
+{
+    [HttpGet("test/sampledEvents")]
+    public object Get()
+    {
+        var sent = new List<ITelemetry>();
+        configuration.DefaultTelemetrySink.TelemetryChannel = new Channel(sent);
+        for (var i = 0; i < 50; i++)
+        {
+            configuration.DefaultTelemetrySink.TelemetryProcessors[0].Process(new EventTelemetry("e" + i));
+        }
+
+        return new { Kept = sent.Count, Processors = configuration.DefaultTelemetrySink.TelemetryProcessors.Select(a => a.GetType().Name) };
+    }
+
+    private class Channel(List<ITelemetry> sent) : ITelemetryChannel
+    {
+        public bool? DeveloperMode { get; set; }
+
+        public string EndpointAddress { get; set; }
+
+        public void Send(ITelemetry item) => sent.Add(item);
+
+        public void Flush()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -16,7 +16,7 @@ public class UserDeletionTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task DeletedUserTakesOnlyTheirDataAlong(bool multitenancy)
+    public async Task RemovingEveryReferenceTakesOnlyTheUsersDataAlong(bool multitenancy)
     {
         using var installation = new TestInstallation(settings => settings["multitenancy"]!["enabled"] = multitenancy);
         var ann = await installation.CreateUserAsync("ann@example.com", "pw", "administrator");
@@ -25,7 +25,7 @@ public class UserDeletionTests
         await SeedAsync(installation, ann.UserId, "ann");
         await SeedAsync(installation, bob.UserId, "bob");
 
-        await installation.Get<UserService>().DeleteAsync(ann.UserId, None);
+        await installation.Get<UserService>().RemoveAllUserReferences(ann, None);
 
         Assert.Empty(await installation.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(ann.UserId) with { IncludeMarkedAsDeleted = true }, None));
         Assert.Equal([bob.UserId], (await installation.Get<ITimelineService>().GetTimelinesAsync(None)).Select(a => a.OwnerId));
@@ -43,29 +43,54 @@ public class UserDeletionTests
     }
 
     [Fact]
-    public async Task DeactivatedUsersAreFlaggedAndTheirReferencesRemoved()
+    public async Task DeletedAndDeactivatedUsersAreFlaggedAndTheirReferencesRemoved()
     {
         using var installation = new TestInstallation();
         var service = installation.Get<UserService>();
         var ann = await installation.CreateUserAsync("ann@example.com", "pw");
         var bob = await installation.CreateUserAsync("bob@example.com", "pw");
-        var database = installation.Get<ServerDatabase>();
-        await database.ExecuteAsync($"INSERT INTO user_notifications (user_id) VALUES (:user_id)", new { user_id = ann.UserId }, None);
-        await database.ExecuteAsync($"INSERT INTO log_entries (level, type, data) VALUES ('information', 'login', json_build_object('user_id', :user_id::text))", new { user_id = ann.UserId }, None);
-        await database.ExecuteAsync($"INSERT INTO settings (key, value_json) VALUES ('TimelineIdLast', :user_id::text)", new { user_id = ann.UserId }, None);
+        var carol = await installation.CreateUserAsync("carol@example.com", "pw");
+        foreach (var user in new[] { ann, bob, carol })
+        {
+            await SeedReferencesAsync(installation, user.UserId);
+        }
 
+        await service.DeleteAsync(carol.UserId, None);
         var deactivated = await service.DeactivateAsync(ann, None);
         var disabled = await service.DeactivateUserAsync(bob, None);
+        Assert.Equal((0L, 4L, 0L), (await CountReferencesAsync(installation, ann.UserId), await CountReferencesAsync(installation, bob.UserId), await CountReferencesAsync(installation, carol.UserId)));
+        await SeedReferencesAsync(installation, carol.UserId);
         await service.RemoveAllDeletedUserReferencesAsync(None);
 
         Assert.Equal((true, null), (deactivated!.Deleted, deactivated.DisplayName));
-        Assert.Equal(["1"], await GetAsync(installation, "SELECT data->>'removed_rows_count' AS text FROM log_entries WHERE type = 'user_removing'"));
-        Assert.Empty(await GetAsync(installation, "SELECT key AS text FROM settings UNION ALL SELECT type FROM log_entries WHERE type = 'login'"));
-        Assert.Equal(0L, await CountAsync(installation, "user_notifications", ann.UserId));
+        Assert.Equal(["0", "1", "1", "1"], (await GetAsync(installation, "SELECT data->>'removed_rows_count' AS text FROM log_entries WHERE type = 'user_removing'")).Order());
+        Assert.Equal((0L, 4L), (await CountReferencesAsync(installation, carol.UserId), await CountReferencesAsync(installation, bob.UserId)));
         Assert.NotNull(disabled!.DisabledAtUtc);
-        Assert.Equal([bob.UserId], (await installation.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, None)).Select(a => a.UserId));
+        Assert.Equal([bob.UserId], (await installation.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All, None)).Select(a => a.UserId));
+        Assert.Equal([ann.UserId, bob.UserId, carol.UserId], (await installation.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, None)).Select(a => a.UserId).Order());
         Assert.Null(await service.DeactivateAsync(new ServerUser { Id = 999 }, None));
     }
+
+    /// <summary>
+    /// A user notification, a login log entry and two timeline settings holding the user's id.
+    /// </summary>
+    private static async Task SeedReferencesAsync(TestInstallation installation, int userId)
+    {
+        var database = installation.Get<ServerDatabase>();
+        var parameters = new { user_id = userId };
+        await database.ExecuteAsync($"INSERT INTO user_notifications (user_id) VALUES (:user_id)", parameters, None);
+        await database.ExecuteAsync($"INSERT INTO log_entries (level, type, data) VALUES ('information', 'login', json_build_object('user_id', :user_id::text))", parameters, None);
+        await database.ExecuteAsync($"INSERT INTO settings (key, value_json) VALUES ('TimelineIdLast' || :user_id, :user_id::text), ('UserTimelineNumeric_' || :user_id, :user_id::text)", parameters, None);
+    }
+
+    private static Task<long> CountReferencesAsync(TestInstallation installation, int userId) =>
+        installation.Get<ServerDatabase>().GetScalarAsync<long>(
+            $"""
+            SELECT (SELECT count(*) FROM user_notifications WHERE user_id = :user_id)
+                + (SELECT count(*) FROM log_entries WHERE type = 'login' AND data->>'user_id' = :user_id::text)
+                + (SELECT count(*) FROM settings WHERE value_json = :user_id::text)
+            """,
+            new { user_id = userId }, None);
 
     private static async Task SeedAsync(TestInstallation installation, int userId, string name)
     {

@@ -21,14 +21,14 @@ public class UserOperationsTests
         var current = await installation.CreateUserAsync("me@example.com", "pw");
         var native = await installation.CreateUserAsync("ann@example.com", "pw");
         var windows = new List<ServerUser>();
-        for (var i = 0; i < 4; i++)
+        for (var i = 0; i < 6; i++)
         {
-            windows.Add(await installation.Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew("Windows", $"S-{i}", @"DOMAIN\x", $"X {i}"), None));
+            windows.Add(await installation.Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew("Windows", $"S-{i}", $@"DOMAIN\x{Math.Min(i, 4)}", $"X {i}"), None));
         }
 
         await installation.Get<TeamDatabase>().SaveAsync(new Team
         {
-            Members = [Member(current.UserId), Member(windows[0].UserId, "Edit"), Member(native.UserId, "Edit")],
+            Members = [Member(current.UserId), Member(windows[0].UserId, "Edit"), Member(native.UserId, "Edit"), Member(windows[4].UserId), Member(windows[5].UserId)],
         }, None);
         var database = installation.Get<ServerDatabase>();
         await database.ExecuteAsync($"INSERT INTO groups_users (group_id, user_id) VALUES (1, :first), (2, :second)",
@@ -37,10 +37,11 @@ public class UserOperationsTests
         await database.ExecuteAsync($"INSERT INTO teams_watch_groups (team_id, group_id) VALUES (1, 2)", None);
 
         var operations = await service.GetAllowedOperationsAsync([.. windows, native], current.UserId, None);
-        var one = await ((IUserService)service).GetAllowedOperationsAsync(windows[3], current.UserId);
+        var one = await ((IUserService)service).GetAllowedOperationsAsync(windows[0], current.UserId);
 
-        Assert.Equal(new ServerUserOperation[][] { All, All, All, [], [] }, windows.Append(native).Select(a => operations[a.UserId].Order().ToArray()));
-        Assert.Empty(one);
+        // The two accounts sharing DOMAIN\x4 keep the base set, though both are in the team.
+        Assert.Equal(new ServerUserOperation[][] { All, All, All, [], [], [], All }, windows.Append(native).Select(a => operations[a.UserId].Order().ToArray()));
+        Assert.Equal(All, one.Order());
         Assert.True(await service.CheckAllowedOperationsAsync(native, current.UserId, ServerUserOperation.Edit));
         Assert.False(await service.CheckAllowedOperationsAsync(native, current.UserId, ServerUserOperation.Delete));
         Assert.True(await service.CheckAllowedOperationsAsync(windows[1], current.UserId, ServerUserOperation.Lock));
@@ -87,14 +88,19 @@ public class UserOperationsTests
         var database = installation.Get<IUserDatabase>();
         var kept = await database.SaveAsync(ServerUser.CreateNew("Windows", "S-1", @"DOMAIN\ann", @"DOMAIN\ann"), None);
         var renamed = await database.SaveAsync(ServerUser.CreateNew("Windows", "S-2", @"DOMAIN\ANN", "Ann Other"), None);
+        // With no user whose name is its username, the first of the group keeps it; a disabled user isn't counted.
+        var bobs = new[] { await database.SaveAsync(ServerUser.CreateNew("Windows", "S-4", @"DOMAIN\bob", "Bob One"), None),
+            await database.SaveAsync(ServerUser.CreateNew("Windows", "S-5", @"DOMAIN\BOB", "Bob Two"), None) };
+        await database.SaveAsync(ServerUser.CreateNew("Windows", "S-6", @"DOMAIN\carol", "Carol").Deactivate(), None);
 
         await service.RenameDuplicateUsernamesAsync(None);
+        Assert.Equal([@"DOMAIN\bob", @"DOMAIN\BOB_3"], (await database.GetUsersAsync(None, bobs[0].UserId, bobs[1].UserId)).Select(a => a.Username));
         var afterFirst = await database.GetUsersAsync(None, kept.UserId, renamed.UserId);
         var third = await database.SaveAsync(ServerUser.CreateNew("Windows", "S-3", @"domain\Ann", "Ann Third"), None);
         await service.RenameDuplicateUsernames(None);
 
-        Assert.Equal([@"DOMAIN\ann", @"DOMAIN\ANN_2"], afterFirst.Select(a => a.Username));
-        Assert.Equal([@"DOMAIN\ann", @"DOMAIN\ANN_2", @"domain\Ann_old"], (await database.GetUsersAsync(None, kept.UserId, renamed.UserId, third.UserId)).Select(a => a.Username));
+        Assert.Equal([@"DOMAIN\ann", @"DOMAIN\ANN_3"], afterFirst.Select(a => a.Username));
+        Assert.Equal([@"DOMAIN\ann", @"DOMAIN\ANN_3", @"domain\Ann_old"], (await database.GetUsersAsync(None, kept.UserId, renamed.UserId, third.UserId)).Select(a => a.Username));
     }
 
     [Fact]

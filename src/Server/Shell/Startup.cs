@@ -38,7 +38,7 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
 		services.AddAuthorization();
 		services.ConfigureDataProtection(container);
 		services.AddHttpContextAccessor();
-		services.AddApplicationInsightsTelemetry();
+		services.AddApplicationInsightsTelemetry(options => options.EnableAdaptiveSampling = false);
 		services.AddSingleton(Options.Create(
 			container.Resolve<GlobalAppSettings>().GetSnapshot().Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new()));
 	}

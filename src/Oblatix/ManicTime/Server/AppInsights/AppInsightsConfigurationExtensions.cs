@@ -25,9 +25,9 @@ namespace Oblatix.ManicTime.Server.AppInsights
                     telemetryProcessorChainBuilder.Use(a => new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
                 }
 
-                // UseSampling takes excluded types as one comma-separated string, e.g.
-                // ["Event","Exception"] becomes "Event,Exception".
-                var excludedTypes = settings.ExcludedTypes is null ? null : string.Join(",", settings.ExcludedTypes);
+                // UseSampling takes excluded types as one semicolon-separated string, e.g.
+                // ["Event","Exception"] becomes "Event;Exception".
+                var excludedTypes = settings.ExcludedTypes is null ? null : string.Join(";", settings.ExcludedTypes);
 
                 telemetryProcessorChainBuilder.UseSampling(
                     settings.Percentage.Value

@@ -469,7 +469,7 @@ namespace Oblatix.ManicTime.Server.Users
             ];
 
             // Indices of active users that have a username and do not share it as described above.
-            // These are passed to the query as only_for_user_ids and excluded from the additions.
+            // These are passed to the query as only_for_user_ids, the only users that get the additions.
             int[] onlyForUserIndices
                 = [
                     ..Enumerable.Range(0, activeUsers.Length)
@@ -503,7 +503,7 @@ namespace Oblatix.ManicTime.Server.Users
                     unnest(enum_range(NULL::{{HasOperationServerUserOperationTypeName}})) AS operation
                 FROM unnest(:ids::int[]) u (id)
                 WHERE (
-                    NOT (u.id = ANY(:only_for_user_ids::int[]))
+                    u.id = ANY(:only_for_user_ids::int[])
                 ) AND (
                     EXISTS (
                         SELECT 1 

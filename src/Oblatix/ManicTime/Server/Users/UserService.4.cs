@@ -36,7 +36,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             var savedUser = await _userDatabase.SaveAsync(edited, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 
-            await RemoveAllUserReferences(savedUser, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await RemoveAllUserReferencesAsync(savedUser, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
     }
 }

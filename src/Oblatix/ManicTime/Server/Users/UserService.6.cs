@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Users
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
             foreach (var user in users.Where(x => x.Deleted))
             {
-                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
             }
         }
 

@@ -141,7 +141,7 @@ public partial class UserService(
                     break;
                 }
 
-                WindowsUserDetails? windowsUserDetails = this._windowsUserFinder.TryGetUser(windowsUser.Name);
+                WindowsUserDetails? windowsUserDetails = this._windowsUserFinder.TryGetUser(windowsUser.Username);
 
                 if (windowsUserDetails is not null)
                 {
@@ -269,16 +269,16 @@ public partial class UserService(
                     {
                         variableForRemovingM = true;
                         // In a group of two or more, the user whose Name equals Username keeps its
-                        // username and everyone else is renamed. First throws when no such user
-                        // exists, which ends up in the outer catch and is only logged.
-                        usersWithTheSameUsername.Remove(usersWithTheSameUsername.First(x => x.Name == x.Username));
+                        // username and everyone else is renamed. When no such user exists, the
+                        // first user of the group keeps it.
+                        usersWithTheSameUsername.Remove(usersWithTheSameUsername.FirstOrDefault(x => x.Name == x.Username) ?? usersWithTheSameUsername[0]);
                     }
 
                     foreach (ServerUser user in usersWithTheSameUsername)
                     {
-                        // Example: 12 users in total with 10 distinct usernames gives "jdoe_3".
-                        // The total here counts every user, including system and ignored ones.
-                        string newUsername = newUsernameForUsersWithLatinAlphabetUsernames(user, $"{user.UsernameShouldNeverBeUsedInReports}_{users.Count - nonDuplicatedUsernamesList.Count + 1}");
+                        // Example: 12 compared users with 10 distinct usernames gives "jdoe_3".
+                        // The total counts the same users as the distinct list, not system or ignored ones.
+                        string newUsername = newUsernameForUsersWithLatinAlphabetUsernames(user, $"{user.UsernameShouldNeverBeUsedInReports}_{usersWithSameUsernames.Count - nonDuplicatedUsernamesList.Count + 1}");
                         await RenameUser(user, null, newUsername, startTime);
                     }
                 }

@@ -96,7 +96,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                     return LicenseCheckResult.InvalidLicenseKey;
                 }
 
-                if (r.IsEnabled)
+                if (!r.IsEnabled)
                 {
                     return LicenseCheckResult.Expired;
                 }

@@ -17,17 +17,16 @@ internal static class HexDecoder
     .ToDictionary(x => x.Char, x => x.Value);
 
   /// <summary>
-  /// Converts each hex character at an even position to its byte value.
+  /// Converts each pair of hex characters to one byte, high nibble first.
   /// </summary>
   public static byte[] HexToBytes(string? hexString)
   {
     if (hexString == null)
       return null;
-    // The array matches the input length, so odd positions stay zero; for "A1B2", positions 0 and
-    // 2 are filled and 1 and 3 stay 0.
-    var bytes = new byte[hexString.Length];
-    for (int i = 0; i < bytes.Length; i += 2)
-      bytes[i] = HexCharToByte(hexString[i]);
+    // One byte per two characters: "A1B2" gives 0xA1, 0xB2.
+    var bytes = new byte[hexString.Length / 2];
+    for (int i = 0; i < bytes.Length; i++)
+      bytes[i] = (byte)(HexCharToByte(hexString[2 * i]) << 4 | HexCharToByte(hexString[2 * i + 1]));
 
     return bytes;
   }
