@@ -178,7 +178,10 @@ internal class DataProtectionKeyRepository : IXmlRepository
         {
             _logger.LogError(e, "Failed to read server token from the path {path}", filePath);
             element = null;
-            File.Delete(filePath);
+            if (e is CryptographicException or System.Xml.XmlException)
+            {
+                File.Delete(filePath);
+            }
         }
 
         return element;

@@ -22,19 +22,24 @@ public class TimelinesTests
         Assert.Equal(["server"], await ReadAsync(installation, "SELECT timeline_key FROM timelines WHERE owner_id = 1"));
     }
 
-    [Fact]
-    public async Task MergeWaitsForServerTagTimelineLock()
+    [Theory]
+    [InlineData("server")]
+    [InlineData("source")]
+    public async Task MergeWaitsForTimelineLocksAndKeepsWhatWasWrittenMeanwhile(string lockedTimelineKey)
     {
         using var installation = await CreateWithTimelinesAsync();
         Task merge;
-        using (await installation.Get<TimelineLockService>().LockTimelineForUpdateAsync("server", TimeSpan.Zero, CancellationToken.None))
+        using (await installation.Get<TimelineLockService>().LockTimelineForUpdateAsync(lockedTimelineKey, TimeSpan.Zero, CancellationToken.None))
         {
             merge = MergeAsync(installation, "source", Operation.EditTimelines);
             await Task.Delay(300);
             Assert.False(merge.IsCompleted);
+            await installation.Get<SqliteStorage>().ExecuteAsync(
+                "INSERT INTO tags (timeline_key, start_time, end_time, tags) VALUES ('source', '2024-05-01T10:00', '2024-05-01T11:00', 'b')", CancellationToken.None);
         }
 
         await merge;
+        Assert.Equal(["server a", "server b"], await ReadAsync(installation, "SELECT timeline_key || ' ' || tags FROM tags ORDER BY tags"));
     }
 
     [Theory]

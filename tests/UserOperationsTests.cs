@@ -92,8 +92,14 @@ public class UserOperationsTests
         var bobs = new[] { await database.SaveAsync(ServerUser.CreateNew("Windows", "S-4", @"DOMAIN\bob", "Bob One"), None),
             await database.SaveAsync(ServerUser.CreateNew("Windows", "S-5", @"DOMAIN\BOB", "Bob Two"), None) };
         await database.SaveAsync(ServerUser.CreateNew("Windows", "S-6", @"DOMAIN\carol", "Carol").Deactivate(), None);
+        // Two users with one display name and usernames of their own: one name is renamed, no username is.
+        var daves = new[] { await database.SaveAsync(ServerUser.CreateNew("Windows", "S-7", @"DOMAIN\dave", "Dave"), None),
+            await database.SaveAsync(ServerUser.CreateNew("Windows", "S-8", @"DOMAIN\dave2", "Dave"), None) };
 
         await service.RenameDuplicateUsernamesAsync(None);
+        var storedDaves = await database.GetUsersAsync(None, daves[0].UserId, daves[1].UserId);
+        Assert.Equal([@"DOMAIN\dave", @"DOMAIN\dave2"], storedDaves.Select(a => a.Username));
+        Assert.Equal(["Dave", "Dave_2"], storedDaves.Select(a => a.Name).Order());
         Assert.Equal([@"DOMAIN\bob", @"DOMAIN\BOB_3"], (await database.GetUsersAsync(None, bobs[0].UserId, bobs[1].UserId)).Select(a => a.Username));
         var afterFirst = await database.GetUsersAsync(None, kept.UserId, renamed.UserId);
         var third = await database.SaveAsync(ServerUser.CreateNew("Windows", "S-3", @"domain\Ann", "Ann Third"), None);

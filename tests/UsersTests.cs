@@ -36,7 +36,7 @@ public class UsersTests
 
         var invited = await service.CreateUserAsync(service.CreateUserSource("Ann@example.com", "Ann", lockSecret: "code"), None);
         var wrongSecret = await service.UnlockUserAsync(new ManicTimeUser("ann@example.com", password: "pw", token: "t", cookieSecret: "c", lockSecret: "other"), None);
-        var unlocked = await service.UnlockUserAsync(new ManicTimeUser("ann@example.com", password: "pw", token: "t", cookieSecret: "c", lockSecret: "code"), None);
+        var unlocked = await service.UnlockUserAsync(new ManicTimeUser("ann@example.com", password: "pw", token: "t", cookieSecret: "c", lockSecret: "code"), new CancellationToken(true));
         var locked = await service.LockUserAsync(new ManicTimeUser("ann@example.com", lockSecret: "again"), None);
 
         Assert.True(invited.IsLocked());

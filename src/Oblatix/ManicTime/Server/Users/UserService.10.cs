@@ -56,7 +56,7 @@ namespace Oblatix.ManicTime.Server.Users
             var refreshTokenHash = TripleDesCrypto.EncryptString(targetUser.Token);
             var cookieSecretHash = TripleDesCrypto.EncryptString(targetUser.CookieSecret);
             serverUser = serverUser.Unlock(passwordHash, refreshTokenHash, cookieSecretHash);
-            return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
+            return await _userDatabase.SaveAsync(serverUser, CancellationToken.None).ConfigureAwait(false);
         }
 
         public async Task UpdateUserNamesAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)

@@ -200,7 +200,8 @@ public partial class UserService(
             // renamed user in the else branch becomes "Ann_3".
             if (displayedUsersNames.Count != displayedUsers.Count)
             {
-                var duplicateDisplayedUsers = displayedUsers.Where(x => !displayedUsersNames.Contains(x.Name));
+                // The first displayed user of each name keeps it; the later ones are renamed.
+                var duplicateDisplayedUsers = displayedUsers.Where((x, i) => displayedUsers.FindIndex(y => y.Name.Equals(x.Name, StringComparison.InvariantCultureIgnoreCase)) < i);
 
                 ILookup<string, ServerUser> groupedUsers = duplicateDisplayedUsers
                     .ToLookup(x => x.Name);
@@ -272,6 +273,11 @@ public partial class UserService(
                         // username and everyone else is renamed. When no such user exists, the
                         // first user of the group keeps it.
                         usersWithTheSameUsername.Remove(usersWithTheSameUsername.FirstOrDefault(x => x.Name == x.Username) ?? usersWithTheSameUsername[0]);
+                    }
+                    else
+                    {
+                        // A username no other user shares is kept.
+                        continue;
                     }
 
                     foreach (ServerUser user in usersWithTheSameUsername)

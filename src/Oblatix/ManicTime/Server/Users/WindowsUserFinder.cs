@@ -101,7 +101,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using var domainContext = new System.DirectoryServices.AccountManagement.PrincipalContext(contextType);
-            var userPrincipal =
+            using var userPrincipal =
                 System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(domainContext,
                     securityIdentifier);
             // Name is used when DisplayName is unset.

@@ -56,9 +56,8 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                                   ?? "")
                     .Split(',')
                     .Select(a => a.Trim());
-                // SingleOrDefault throws if more than one supported media type appears in the
-                // list.
-                var supportedMediaType = formatter.SupportedMediaTypes.SingleOrDefault(a =>
+                // The first supported media type that appears in the list is used.
+                var supportedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a =>
                     mediaTypes.Any(c => c.Equals(a, System.StringComparison.OrdinalIgnoreCase)));
                 // With no match, ContentType stays unset and the formatter chooses its own
                 // default.

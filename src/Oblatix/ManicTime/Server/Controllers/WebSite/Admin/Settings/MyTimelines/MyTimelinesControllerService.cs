@@ -62,17 +62,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
                 throw new OperationValidationException("Cannot merge same timeline!");
             }
 
-            // Only the target is locked while importing, and each lock waits at most 10 seconds.
-            // The two locks are taken one after the other, never together.
-            using (await _timelineLockService.LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
-            {
-                await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.FromAddon, cancellationToken).ConfigureAwait(false);
-            }
-
-            // The source is locked separately for the delete, after the target lock has been
-            // released.
+            // The source is locked from before the import until it is deleted, so nothing written to
+            // it in between is lost; the target is locked while importing. Each lock waits at most
+            // 10 seconds.
             using (await _timelineLockService.LockTimelineForUpdateAsync(sourceTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
             {
+                using (await _timelineLockService.LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
+                {
+                    await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.FromAddon, cancellationToken).ConfigureAwait(false);
+                }
+
                 await _timelineService.DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", null, cancellationToken).ConfigureAwait(false);
             }
         }
