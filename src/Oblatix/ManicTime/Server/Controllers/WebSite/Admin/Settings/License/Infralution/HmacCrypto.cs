@@ -12,7 +12,7 @@ internal static class HexDecoder
   /// initializes.
   /// </summary>
   private static readonly Dictionary<char, byte> HexMap =
-    Oblatix.ManicTime.Shared.HexOneNibbleClientSettingsGroups.BCCsdPBLu
+    Oblatix.ManicTime.Shared.HexOneNibbleClientSettingsGroups.HexDigits
     .Select((c, i) => new { Char = c, Value = (byte)i })
     .ToDictionary(x => x.Char, x => x.Value);
 
