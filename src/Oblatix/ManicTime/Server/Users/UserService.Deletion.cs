@@ -22,8 +22,8 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
         {
-            using var __ProfiledScope = Profiler.Task("UserService.Delete", null);
-            var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            using var _ = Profiler.Task("UserService.Delete", null);
+            var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
 
             var serverUser = serverUsers.SingleOrDefault();
 
@@ -34,9 +34,9 @@ namespace Oblatix.ManicTime.Server.Users
 
             var edited = serverUser.Delete();
 
-            var savedUser = await _userDatabase.SaveAsync(edited, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            var savedUser = await _userDatabase.SaveAsync(edited, cancellationToken).ConfigureAwait(false);
 
-            await RemoveAllUserReferencesAsync(savedUser, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await RemoveAllUserReferencesAsync(savedUser, cancellationToken).ConfigureAwait(false);
         }
     }
 }

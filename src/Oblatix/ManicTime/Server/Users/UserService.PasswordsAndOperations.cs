@@ -3,7 +3,6 @@ using System.Collections.Frozen;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Oblatix.ManicTime.Server.Preferences;
 using Oblatix.ManicTime.Shared.Users;
@@ -292,17 +291,17 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
         {
-            FormattableString query2 =
+            FormattableString deleteNotificationsQuery =
                 $"""
                 DELETE FROM user_notifications
                 WHERE user_id = :user_id
                 """;
 
-            await Database.ExecuteAsync(query2, new { user_id = user.Id }, cancellationToken);
+            await Database.ExecuteAsync(deleteNotificationsQuery, new { user_id = user.Id }, cancellationToken);
 
             // Runs as one statement. The CTE deletes the entries and the insert counts them, so
             // the audit count and the deletion cannot drift apart.
-            FormattableString query3 =
+            FormattableString removeLoginEntriesQuery =
                 $"""
                 WITH removed_logins AS (
                     DELETE FROM log_entries log_entries
@@ -328,9 +327,9 @@ namespace Oblatix.ManicTime.Server.Users
 
             // Parameters are bound from the user object, so :user_id must resolve to a property of
             // ServerUser.
-            await Database.ExecuteAsync(query3, user, cancellationToken);
+            await Database.ExecuteAsync(removeLoginEntriesQuery, user, cancellationToken);
 
-            FormattableString query4 =
+            FormattableString deleteTimelineIdSettingsQuery =
                 $"""
                 DELETE FROM settings settings
                 WHERE settings.key LIKE :key_prefix
@@ -339,7 +338,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             // The trailing % turns the category into a prefix match for LIKE.
             await Database.ExecuteAsync(
-                query4,
+                deleteTimelineIdSettingsQuery,
                 new
                 {
                     key_prefix = $"{TimelineIdUserPreferenceCategory}%",
@@ -347,7 +346,7 @@ namespace Oblatix.ManicTime.Server.Users
                 },
                 cancellationToken);
             
-            FormattableString query5 =
+            FormattableString deleteTimelineNumericSettingsQuery =
                 $"""
                  DELETE FROM settings settings
                  WHERE settings.key LIKE :key_format
@@ -356,7 +355,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             // The _ before % requires at least one more character after the format text.
             await Database.ExecuteAsync(
-                query5,
+                deleteTimelineNumericSettingsQuery,
                 new
                 {
                     key_format = $"{UserPreferencesService.GetUserTimelineNumericPreferenceKeyFormat}_%",
@@ -418,21 +417,21 @@ namespace Oblatix.ManicTime.Server.Users
             
             List<ReadServerUser> serverUsers = await Database.GetListAsync<ReadServerUser>(query, serverUser, cancellationToken);
 
-            ServerUser serverSettedUser = serverUsers.SingleOrDefault();
+            ServerUser deactivatedUser = serverUsers.SingleOrDefault();
 
-            if (serverSettedUser == null)
+            if (deactivatedUser == null)
             {
                 return null;
             }
             
             // Runs only after the row update succeeds, using the state returned by RETURNING.
-            await RemoveAllUserReferencesAsync(serverSettedUser, cancellationToken);
+            await RemoveAllUserReferencesAsync(deactivatedUser, cancellationToken);
 
-            await DeleteCustomWorkTimeSettingsAsync(serverSettedUser.Id, cancellationToken);
+            await DeleteCustomWorkTimeSettingsAsync(deactivatedUser.Id, cancellationToken);
 
-            await DeleteUserTimelinesAsync(serverSettedUser.Id, cancellationToken);
+            await DeleteUserTimelinesAsync(deactivatedUser.Id, cancellationToken);
             
-            return serverSettedUser;
+            return deactivatedUser;
         }
 
         /// <summary>
@@ -495,8 +494,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             int[] onlyForUserIds = onlyForUserIndices.Select(a => activeUsers[a].Id).ToArray();
         
-            StringBuilder codeBuilder = new();
-            codeBuilder.Append(
+            FormattableString statement =
                 $$"""
                 SELECT
                     u.id,
@@ -531,14 +529,7 @@ namespace Oblatix.ManicTime.Server.Users
                         WHERE gu.user_id = u.id AND itu.user_id = :current_user_id
                     )
                 )
-                """);
-
-            string commandText = codeBuilder.ToString();
-            
-            FormattableString statement2
-                = $"""
-                   {commandText}
-                   """;
+                """;
 
             // ToDictionary throws when two active users share an Id.
             Dictionary<int, IReadOnlySet<ServerUserOperation>> dictionary
@@ -547,7 +538,7 @@ namespace Oblatix.ManicTime.Server.Users
                     _ => currentUserOperations);
             
             await Database.ForEachAsync<UserAllowedOperation>(
-                statement2,
+                statement,
                 o =>
                 {
                     // Ids that are not active users are ignored.

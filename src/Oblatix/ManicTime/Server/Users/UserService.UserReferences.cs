@@ -78,9 +78,9 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     {
                         // clears every root key in the user's own settings scope
-                        foreach (var localActionsKey in settings.GetAllRootKeys())
+                        foreach (var rootKey in settings.GetAllRootKeys())
                         {
-                            settings.Delete(localActionsKey);
+                            settings.Delete(rootKey);
                         }
                     }
 

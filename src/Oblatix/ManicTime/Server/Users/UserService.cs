@@ -254,7 +254,7 @@ public partial class UserService(
             if (usernamesList.Count != usersWithSameUsernames.Count)
             {
                 var nonDuplicatedUsernamesList = usernamesList.ToList();
-                bool variableForRemovingM = false;
+                bool duplicateUsernameFound = false;
                 foreach (string? username in usernamesList)
                 {
                     if (cancellationToken.IsCancellationRequested)
@@ -268,7 +268,7 @@ public partial class UserService(
                         .ToList();
                     if (usersWithTheSameUsername.Count > 1)
                     {
-                        variableForRemovingM = true;
+                        duplicateUsernameFound = true;
                         // In a group of two or more, the user whose Name equals Username keeps its
                         // username and everyone else is renamed. When no such user exists, the
                         // first user of the group keeps it.
@@ -293,7 +293,7 @@ public partial class UserService(
                 // directory lookup for a Latin-alphabet username is skipped.
                 bool usernameChanged()
                 {
-                    return !variableForRemovingM;
+                    return !duplicateUsernameFound;
                 }
 
                 string newUsernameForUsersWithLatinAlphabetUsernames(ServerUser windowsUser, string newUsername)
@@ -313,7 +313,7 @@ public partial class UserService(
                         {
                             // Appends "_2" when the proposed username already exists among the
                             // distinct usernames, to avoid an immediate clash.
-                            string? forAdding = nonDuplicatedUsernamesList.Contains(newUsername, StringComparer.OrdinalIgnoreCase) ? "_2" : null; ;
+                            string? forAdding = nonDuplicatedUsernamesList.Contains(newUsername, StringComparer.OrdinalIgnoreCase) ? "_2" : null;
                             this._logger.LogDebug("Username '{windows_username}' was changed to '{new_windows_user}{for_adding}'", windowsUser.UsernameShouldNeverBeUsedInReports, newUsername, forAdding);
 
                             return $"{newUsername}{forAdding}";
