@@ -125,7 +125,6 @@ internal class DataProtectionKeyRepository : IXmlRepository
             return dir.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
                 .Select(GetElement)
                 .Where(a => a is not null)
-                .Cast<XElement>()
                 .ToArray();
         }
 

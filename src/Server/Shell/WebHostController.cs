@@ -194,12 +194,12 @@ public class WebHostController
 		ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
 	}
 
-	private static void EnsureDirectoryExists(string p)
+	private static void EnsureDirectoryExists(string path)
 	{
-		if (!Directory.Exists(p))
+		if (!Directory.Exists(path))
 		{
-			Console.WriteLine("Creating directory: {0}", p);
-			Directory.CreateDirectory(p);
+			Console.WriteLine("Creating directory: {0}", path);
+			Directory.CreateDirectory(path);
 		}
 	}
 

@@ -44,8 +44,8 @@ public static class LegacyEntityTextDataHelper
         }
     }
 
-    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject other) =>
-        GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject other) =>
+        GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject other) =>
         GetTextData(schemaName, entityTypeName, null, null, other);
@@ -54,9 +54,9 @@ public static class LegacyEntityTextDataHelper
     /// Builds the reverse of GetValuesFromTextData, e.g. schema Tag, type Group, notes "x" gives
     /// &lt;TagGroupTextData&gt;&lt;Notes&gt;x&lt;/Notes&gt;&lt;/TagGroupTextData&gt;.
     /// </summary>
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? notes, ExpandoObject? other)
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? notes, ExpandoObject? other)
     {
-        if (!(other?.Any() ?? false) && !relactedActivityId.HasValue && notes == null)
+        if (!(other?.Any() ?? false) && !relatedActivityId.HasValue && notes == null)
         {
             return null;
         }
@@ -70,9 +70,9 @@ public static class LegacyEntityTextDataHelper
         }
 
         var entries = other ?? Enumerable.Empty<KeyValuePair<string, object>>();
-        if (relactedActivityId.HasValue)
+        if (relatedActivityId.HasValue)
         {
-            entries = entries.Append(new KeyValuePair<string, object>("RelatedActivityId", relactedActivityId.Value));
+            entries = entries.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (notes != null)

@@ -15,16 +15,12 @@ public class ScreenshotDocumentsResource
 
     public long Sequence { get; set; }
 
-    /// <summary>
-    /// The parameter shares the property's name, but the initializer's left side still binds to the
-    /// property.
-    /// </summary>
-    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId,
+    public static ScreenshotDocumentsResource Create(string openIdConnectUserId,
         string environmentId, DateTimeOffset screenshotTime, long sequence)
     {
         return new ScreenshotDocumentsResource
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence

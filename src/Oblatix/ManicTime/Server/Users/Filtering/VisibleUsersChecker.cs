@@ -72,7 +72,7 @@ public class VisibleUsersChecker
             return users;
         }
 
-        // return users other for other team members
+        // Otherwise return only the users of other team members
         var otherTeamMembers = await _teamMembersChecker
             .GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation.ViewUsers, cancellationToken)
             .ConfigureAwait(false);

@@ -100,7 +100,7 @@ public class SetupController : Controller
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
         var file = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
         var serverDto = file.Server ?? (file.Server = new ClientSettingsServerDto());
-        var url = serverDto.Url ??= $"{Request.Scheme}://{Request.Host}";
+        serverDto.Url ??= $"{Request.Scheme}://{Request.Host}";
         file._override = "forbid";
 
         return Json(file, new JsonSerializerSettings
