@@ -45,7 +45,7 @@ public class WindowsUser : IUserSource
                                      ?? Task.FromResult<UserDetails?>(null);
             // The timeout does not stop a slow lookup. Its result is simply ignored if the delay
             // finishes first.
-            var result = await Task.WhenAny(getUserDetailsTask, timeoutTask);
+            await Task.WhenAny(getUserDetailsTask, timeoutTask);
             cancellationToken.ThrowIfCancellationRequested();
             // Returns null when the timeout won the race.
             return getUserDetailsTask.IsCompleted ? await getUserDetailsTask : null;
